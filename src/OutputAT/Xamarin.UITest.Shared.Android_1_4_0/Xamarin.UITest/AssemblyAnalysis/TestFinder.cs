@@ -51,7 +51,7 @@ namespace Xamarin.UITest.Shared.AssemblyAnalysis
 				})
 				.Select(a => new {
 					a,
-					ignoreReason = (a.a.a.a.a.a.a.a.typeIgnoreReason ?? a.a.a.a.a.methodIgnoreReason)
+					ignoreReason = (a.a.a.a.a.a.a.typeIgnoreReason ?? a.a.a.a.methodIgnoreReason)
 				}).Select(
 					a => new TestMethod(
 						MakeNUnitCompatibleTypeName(a.a.a.a.a.a.a.a.a.a.a.type, a.a.a.a.a.a.a.a.a.a.typeVariants),

@@ -1,0 +1,10 @@
+namespace Xamarin.UITest.Shared.Extensions
+{
+	internal static class StringExtensions
+	{
+		public static bool IsNullOrWhiteSpace (this string value)
+		{
+			return string.IsNullOrWhiteSpace (value);
+		}
+	}
+}
