@@ -23,8 +23,7 @@ namespace Xamarin.UITest.Shared.Tests
 		[Fact]
 		public void GetTests_GivesNamesCategoriesAndIgnoreReasons ()
 		{
-			var tests = GetTests ().OrderBy (t => t.TypeName + "." + t.MethodName)
-				.Select (t => string.Format ("{0}.{1} [{2}] {3}", t.TypeName, t.MethodName, string.Join (",", t.Categories), t.IgnoreReason));
+			var tests = GetTests ();
 			Assert.Equal (new [] {
 				"Samples.DerivedTests.BaseTests.Inherited [Slow] ",
 				"Samples.DerivedTests.Skipped [Slow] Method has been ignored by the [Ignore] attribute. Reason broken",
@@ -33,8 +32,9 @@ namespace Xamarin.UITest.Shared.Tests
 				"Samples.Outer+Inner.Nested [] ",
 				"Samples.PlatformTests(Android,1).Starts [Smoke] ",
 				"Samples.PlatformTests(iOS,2).Starts [Smoke] ",
-			}, tests);
-			Assert.All (GetTests (), t => Assert.Equal ("Xamarin.UITest.Shared.Tests.dll", t.AssemblyFileName));
+			}, tests.OrderBy (t => t.TypeName + "." + t.MethodName)
+				.Select (t => string.Format ("{0}.{1} [{2}] {3}", t.TypeName, t.MethodName, string.Join (",", t.Categories), t.IgnoreReason)));
+			Assert.All (tests, t => Assert.Equal ("Xamarin.UITest.Shared.Tests.dll", t.AssemblyFileName));
 		}
 
 		[Fact]
