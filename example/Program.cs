@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.Loader;
 using Xamarin.UITest.Shared.AssemblyAnalysis;
 
 namespace Xamarin.UITest.Shared.Example
@@ -25,12 +24,6 @@ namespace Xamarin.UITest.Shared.Example
 			for (int i = 1; i + 1 < args.Length; i += 2) {
 				options [args [i]].Add (args [i + 1]);
 			}
-
-			// GetTests loads the type of an enum fixture argument, so the runtime must find the user's assemblies.
-			AssemblyLoadContext.Default.Resolving += (context, name) => {
-				var path = Path.Combine (directory.FullName, name.Name + ".dll");
-				return File.Exists (path) ? context.LoadFromAssemblyPath (path) : null;
-			};
 
 			var finder = new TestFinder (directory);
 			var tests = finder.GetTests (assemblyFile);

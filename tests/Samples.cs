@@ -5,17 +5,20 @@ namespace Samples
 {
 	public enum Platform { Android, iOS }
 
-	[TestFixture (Platform.Android, 1)]
-	[TestFixture (Platform.iOS, 2)]
-	public class PlatformTests
+	public class Devices
 	{
-		public PlatformTests (Platform platform, int version)
+		[TestFixture (Platform.Android, 1)]
+		[TestFixture (Platform.iOS, 2)]
+		public class PlatformTests
 		{
-		}
+			public PlatformTests (Platform platform, int version)
+			{
+			}
 
-		[Test, Category ("Smoke")]
-		public void Starts ()
-		{
+			[Test, Category ("Smoke")]
+			public void Starts ()
+			{
+			}
 		}
 	}
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Xamarin.UITest.Shared.AssemblyAnalysis;
 using Xunit;
 
@@ -28,13 +29,21 @@ namespace Xamarin.UITest.Shared.Tests
 				"Samples.DerivedTests.BaseTests.Inherited [Slow] ",
 				"Samples.DerivedTests.Skipped [Slow] Method has been ignored by the [Ignore] attribute. Reason broken",
 				"Samples.DerivedTests.Twice [Slow] ",
+				"Samples.Devices+PlatformTests(Android,1).Starts [Smoke] ",
+				"Samples.Devices+PlatformTests(iOS,2).Starts [Smoke] ",
 				"Samples.IgnoredTests.Waits [] Method has been ignored by the [Ignore] attribute. Reason later",
 				"Samples.Outer+Inner.Nested [] ",
-				"Samples.PlatformTests(Android,1).Starts [Smoke] ",
-				"Samples.PlatformTests(iOS,2).Starts [Smoke] ",
 			}, tests.OrderBy (t => t.TypeName + "." + t.MethodName)
 				.Select (t => string.Format ("{0}.{1} [{2}] {3}", t.TypeName, t.MethodName, string.Join (",", t.Categories), t.IgnoreReason)));
 			Assert.All (tests, t => Assert.Equal ("Xamarin.UITest.Shared.Tests.dll", t.AssemblyFileName));
+
+			// A copy under another assembly name, which this process can't load, gets the same names for its enum fixture arguments.
+			var directory = Directory.CreateDirectory (Path.Combine (Path.GetTempPath (), Path.GetRandomFileName ()));
+			var copy = Path.Combine (directory.FullName, "Unloadable.dll");
+			var image = Encoding.Latin1.GetString (File.ReadAllBytes (AssemblyFile));
+			File.WriteAllBytes (copy, Encoding.Latin1.GetBytes (image.Replace ("Xamarin.UITest.Shared.Tests", "Xamarin.UITest.Shared.Testz")));
+			Assert.Equal (Names (tests), Names (new TestFinder (directory).GetTests (copy)));
+			directory.Delete (true);
 		}
 
 		[Fact]
@@ -63,7 +72,7 @@ namespace Xamarin.UITest.Shared.Tests
 		public void TestCategoryFilter_IncludesAndExcludes ()
 		{
 			var tests = GetTests ();
-			Assert.Equal (new [] { "Samples.PlatformTests(Android,1).Starts", "Samples.PlatformTests(iOS,2).Starts" },
+			Assert.Equal (new [] { "Samples.Devices+PlatformTests(Android,1).Starts", "Samples.Devices+PlatformTests(iOS,2).Starts" },
 				Names (TestFinder.TestCategoryFilter (tests, new [] { "Smoke" })));
 			Assert.Equal (new [] { "Samples.IgnoredTests.Waits", "Samples.Outer+Inner.Nested" },
 				Names (TestFinder.TestCategoryFilter (tests, null, new [] { "Smoke", "Slow" })));
@@ -78,9 +87,9 @@ namespace Xamarin.UITest.Shared.Tests
 			Assert.Equal (new [] {
 				"Samples.DerivedTests.BaseTests.Inherited",
 				"Samples.DerivedTests.Twice",
+				"Samples.Devices+PlatformTests(Android,1).Starts",
+				"Samples.Devices+PlatformTests(iOS,2).Starts",
 				"Samples.Outer+Inner.Nested",
-				"Samples.PlatformTests(Android,1).Starts",
-				"Samples.PlatformTests(iOS,2).Starts",
 			}, Names (TestFinder.IgnoredFilter (tests)));
 			var error = Assert.Throws<Exception> (() => TestFinder.IgnoredFilter (tests.Where (t => t.Excluded).ToArray ()));
 			Assert.Equal ("There were no tests found without the [Ignore] attribute, so no tests would be run", error.Message);

@@ -69,7 +69,7 @@ namespace Xamarin.UITest.Shared.AssemblyAnalysis
             if (typeVariant.IsNullOrWhiteSpace ()) {
 			    return type.FullName.Replace ('/', '+');
             }
-            return string.Format ("{0}({1})", type, typeVariant);
+            return string.Format ("{0}({1})", type.FullName.Replace ('/', '+'), typeVariant);
 		}
 
 		string ArgValueAsString(CustomAttributeArgument arg)
@@ -77,9 +77,7 @@ namespace Xamarin.UITest.Shared.AssemblyAnalysis
 			var subArg = (CustomAttributeArgument)arg.Value;
 			var typeDef = subArg.Type.Resolve ();
 			if (typeDef != null && typeDef.IsEnum) {
-				var typeName = string.Format ("{0},{1}", typeDef.FullName, typeDef.Module.Assembly.FullName);
-				var type = Type.GetType (typeName);
-				return Enum.GetName (type, subArg.Value);
+				return typeDef.Fields.Where (f => f.HasConstant && Equals (f.Constant, subArg.Value)).Select (f => f.Name).FirstOrDefault ();
 			}
 			return subArg.Value.ToString ();
 		}
