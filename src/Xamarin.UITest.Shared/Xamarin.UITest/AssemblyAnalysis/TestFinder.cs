@@ -121,16 +121,13 @@ namespace Xamarin.UITest.Shared.AssemblyAnalysis
 		                                                                    string[] assemblyFiles)
 		{
 			var testMethods = assemblyFiles.SelectMany (GetTests).ToArray ();
-			var normalised =
-				chunkers.Select (x => new { Name = x.Name, Chunks = x.GetChunks (testMethods) }).ToDictionary (x => x.Name,
+			return chunkers.Select (x => new { Name = x.Name, Chunks = x.GetChunks (testMethods) }).ToDictionary (x => x.Name,
 				                                                                                               x => x.Chunks.GroupBy (
 					                                                                                               c =>
 					                                                                                               c.AssemblyFileName).ToDictionary
 						                                                                                               (y => y.Key, y => y.Select (
 							                                                                                               z =>
 							                                                                                               z.TestTarget).ToArray ()));
-
-			return normalised;
 		}
 
 
