@@ -137,16 +137,16 @@ namespace Xamarin.UITest.Shared.AssemblyAnalysis
 				return methods;
 			}
 
-			var m = new List<TestMethod> ();
+			var selected = new List<TestMethod> ();
 			foreach (var fixture in fixtures) {
-				m.AddRange (methods.Where (n => MethodInFixture (n, fixture)));
+				selected.AddRange (methods.Where (n => MethodInFixture (n, fixture)));
 			}
 
-			if (!m.Any ()) {
+			if (!selected.Any ()) {
 				throw new Exception (string.Format ("The set of fixtures specified ({0}) resulted in 0 tests being selected to run", string.Join (", ", fixtures)));
 			}
 
-			return m.ToArray ();
+			return selected.ToArray ();
 		}
 
 		static bool MethodInFixture (TestMethod method, string fixture)
